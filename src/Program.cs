@@ -643,7 +643,7 @@ namespace TALRIRIX.Tools
             try
             {
                 
-                vBrowseDir(objRootFs, args[1], (UInt16)(512*u16SectorSize));
+                vBrowseDir(objRootFs, args[1], (UInt32)(512*u16SectorSize));
                 if (u32ImgSize == 0)
                 {
                     u32ImgSize = 0;

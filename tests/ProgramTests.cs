@@ -167,6 +167,7 @@ namespace TALRIRIX.Tools.Tests
 
         [Theory]
         [InlineData(4, FatType.Fat16)]
+        [InlineData(128, FatType.Fat12)]
         public void SizeAndSectors_ImageOfThatSizeAndClusterSize(int s32Sectors, FatType enumFat)
         {
             string strWorkDir = MakeSampleFolder();
