@@ -453,7 +453,7 @@ namespace TALRIRIX.Tools
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, UnmanagedCode = true)]
-        static int s32CreateImg(clFileSystemItem FobjModel, string FstrImgName, UInt32 Fu32ImgSize, UInt16 Fu16SectorSize)
+        static int s32CreateImg(clFileSystemItem FobjModel, string FstrImgName, UInt32 Fu32ImgSize, UInt32 Fu32SectorSize)
         {
             // The whole image lives in this managed buffer, and libfatfs writes into it through
             // the pointer given to f_setrambuffer. All three buffers must stay pinned until the
@@ -493,7 +493,7 @@ namespace TALRIRIX.Tools
 
             // The third argument is the cluster size in bytes, that is 512 times the sectors per
             // cluster.
-            s32ErrorCode = libfatfs.f_mkfs(0, 1, Fu16SectorSize);
+            s32ErrorCode = libfatfs.f_mkfs(0, 1, Fu32SectorSize);
             if (s32ErrorCode != 0)
             {
                 ImgBufferPin.Free();
@@ -648,16 +648,18 @@ namespace TALRIRIX.Tools
                 {
                     u32ImgSize = 0;
                     u32ImgSize += 17408; //pour les informations de volume.
-                    u32ImgSize = clFileSystemItem.u32ChildTotalSize;
-                    // The automatic size is the rounded total of files and directories, with a
-                    // floor of 1024000 bytes.
+                    u32ImgSize += clFileSystemItem.u32ChildTotalSize + clFileSystemItem.u32ChildTotalSize / (UInt32)(32 * u16SectorSize);
+                    // The automatic size is the volume information, the rounded total of files and
+                    // directories, and room for two FATs of 4 bytes per cluster counted twice, so
+                    // that it also covers the FAT32 reserved sectors and root cluster. The floor is
+                    // 1024000 bytes.
                     if (u32ImgSize < 1024000) // Image minimum a prevoir
                     {
                         u32ImgSize = 1024000;
                     }
                 }
 
-                if (s32CreateImg(objRootFs, args[0], u32ImgSize, (UInt16)(512 * u16SectorSize)) == 0)
+                if (s32CreateImg(objRootFs, args[0], u32ImgSize, (UInt32)(512 * u16SectorSize)) == 0)
                 {
 
                     Console.WriteLine("Creation image done !");
@@ -701,13 +703,15 @@ namespace TALRIRIX.Tools
                 else
                 {
                     Console.WriteLine("Error when browsing FAT model !");
+                    Environment.Exit(1);
                 }
             }
-            catch
+            catch (Exception objException)
             {
                 // Any exception from browsing, image creation, compression or file output ends
-                // here with this single message.
-                Console.WriteLine("Error when creating image !");
+                // here with this message and its cause, and exit code 1.
+                Console.WriteLine("Error when creating image ! " + objException.Message);
+                Environment.Exit(1);
             }
         }
     }

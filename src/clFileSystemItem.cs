@@ -69,7 +69,7 @@ namespace TALRIRIX.Tools
             strFileNameWE = strFileNameWE.Replace('+', '_');
 
             string strCorrectedFileName;
-            if (!bCheckShortName(strFileNameWE, strExtension))
+            if (!bCheckShortName(strFileNameWE, strExtension) || objChilds.Any(n => n.strName.ToLower() == (strFileNameWE + strExtension).ToLower()))
             {
                 int i;
                 string strShortName;
@@ -104,9 +104,9 @@ namespace TALRIRIX.Tools
                 {                    
                     strCorrectedFileName = strShortName.ToUpper() + "~" + i.ToString() + strShortExtension.ToUpper();
                     i++;
-                    // When the counter reaches two digits, the stem loses one character so that
-                    // "~10" still fits in eight. This cut happens only at 10.
-                    if (i == 10)
+                    // Each time the counter gains a digit, the stem loses one character so that
+                    // "~10" or "~100" still fits in eight. An empty stem stays empty.
+                    if (len > 0 && i.ToString().Length > (i - 1).ToString().Length)
                     {
                         len--;
                         strShortName = strShortName.Substring(0, len);

@@ -13,7 +13,7 @@ namespace TALRIRIX.Tools
         public static extern int f_mount(byte u8Drive, IntPtr tu8FileSystemInfo);
 
         [DllImport("libfatfs.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "f_mkfs")]
-        public static extern int f_mkfs(byte u8Drive, byte u8Partition, UInt16 u16AllocSize);
+        public static extern int f_mkfs(byte u8Drive, byte u8Partition, UInt32 u32AllocSize);
 
         /// <summary>
         /// Must be called before f_mount. The buffer must stay pinned for as long as the library

@@ -145,6 +145,13 @@ namespace TALRIRIX.Tools.Tests
             Assert.Equal(tu8Image, objDecoded.ToArray());
 
             Assert.Equal(0UL, ReadMhx(Path.Combine(strWorkDir, "img.mhx"))[0].u64Addr);
+
+            // Content above the 1024000-byte floor still leaves room for the FATs
+            byte[] tu8Large = Enumerable.Range(0, 2097152).Select(i => (byte)(i / 3)).ToArray();
+            strWorkDir = MakeFolder(("large.bin", tu8Large));
+            Assert.Contains("Creation MHX file done !", Run(strWorkDir, "img.bin", "fs").strOutput);
+            using FatFileSystem objLargeFs = new FatFileSystem(File.OpenRead(Path.Combine(strWorkDir, "img.bin")));
+            Assert.Equal(tu8Large, ReadFiles(objLargeFs)["LARGE.BIN"]);
         }
 
         [Fact]
@@ -182,25 +189,29 @@ namespace TALRIRIX.Tools.Tests
         }
 
         [Fact]
-        public void LongNames_TenthOfOneStemDropsAStemLetter()
+        public void ShortNames_StemDropsALetterPerCounterDigitAndSiblingsStayUnique()
         {
-            string strWorkDir = MakeFolder(Enumerable.Range(1, 10).Select(i => ($"long name {i}.txt", new byte[] { (byte)i })).ToArray());
+            string strWorkDir = MakeFolder(Enumerable.Range(1, 100).Select(i => ($"long name {i}.txt", new byte[] { (byte)i }))
+                .Append(("a-b.txt", new byte[1])).Append(("a_b.txt", new byte[1])).ToArray());
 
             Assert.Contains("Creation MHX file done !", Run(strWorkDir, "img.bin", "fs").strOutput);
             using FatFileSystem objFs = new FatFileSystem(File.OpenRead(Path.Combine(strWorkDir, "img.bin")));
-            Assert.Equal(Enumerable.Range(1, 9).Select(i => $"LONG_N~{i}.TXT").Append("LONG_~10.TXT"), ReadFiles(objFs).Keys.OrderBy(s => s, StringComparer.Ordinal));
+            IEnumerable<string> lstExpected = Enumerable.Range(1, 9).Select(i => $"LONG_N~{i}.TXT").Concat(Enumerable.Range(10, 90).Select(i => $"LONG_~{i}.TXT"))
+                .Append("LONG~100.TXT").Append("A_B.TXT").Append("A_B~1.TXT");
+            Assert.Equal(lstExpected.OrderBy(s => s, StringComparer.Ordinal), ReadFiles(objFs).Keys.OrderBy(s => s, StringComparer.Ordinal));
         }
 
         [Fact]
-        public void LibfatfsErrors_EndBrowsing()
+        public void Failures_PrintTheirErrorAndExit1()
         {
-            (int s32Exit, string strOutput) tRun = Run(MakeFolder(("a.txt", new byte[1]), ("A.TXT", new byte[1])), "img.bin", "fs");
-            Assert.Contains("Open error :8", tRun.strOutput);
-            Assert.Contains("Error when browsing FAT model !", tRun.strOutput);
-
-            tRun = Run(MakeFolder(("a.bin", new byte[600000]), ("b.bin", new byte[600000])), "img.bin", "fs", "1024000", "4", "0");
+            (int s32Exit, string strOutput) tRun = Run(MakeFolder(("a.bin", new byte[600000]), ("b.bin", new byte[600000])), "img.bin", "fs", "1024000", "4", "0");
+            Assert.Equal(1, tRun.s32Exit);
             Assert.Contains("Write error :7", tRun.strOutput);
             Assert.Contains("Error when browsing FAT model !", tRun.strOutput);
+
+            tRun = Run(MakeSampleFolder(), "nofolder/img.bin", "fs");
+            Assert.Equal(1, tRun.s32Exit);
+            Assert.Contains("Error when creating image ! Could not find a part of the path", tRun.strOutput);
         }
     }
 }

@@ -221,8 +221,8 @@ int f_mount(uint8_t drive, void *mem)
 }
 
 /* Formats the whole buffer as one volume with no partition table; au is the cluster size in
-   bytes, 0 standing for 65536 */
-int f_mkfs(uint8_t drive, uint8_t sfd, uint16_t au)
+   bytes */
+int f_mkfs(uint8_t drive, uint8_t sfd, uint32_t au)
 {
     static const uint32_t limit[] = { 4085, 65525, 0x0FFFFFF5 };
     uint8_t *b = fs->buf;
@@ -230,7 +230,7 @@ int f_mkfs(uint8_t drive, uint8_t sfd, uint16_t au)
 
     (void)drive;
     (void)sfd;
-    fs->spc = au ? au / SECTOR : 128;
+    fs->spc = au / SECTOR;
     fs->csize = fs->spc * SECTOR;
     for (t = 0; t < 3; t++)
     {
