@@ -386,8 +386,7 @@ namespace TALRIRIX.Tools
         /// </summary>
         static int s32BrowseModel(clFileSystemItem FobjModel, string FstrCurrentPath)
         {
-            byte[] s32Throwaway = null;
-            int[] tmpw32Array = new int[5];
+            byte[] tu8FileData = null;
             int s32ErrorCode = 0;
             UInt32 u32BytesWritten = 0;
             
@@ -395,12 +394,12 @@ namespace TALRIRIX.Tools
             {
                 if (objChildItem.enumType == enumFileType.enumFile)
                 {
-                    s32Throwaway = File.ReadAllBytes(objChildItem.strFullPath);
+                    tu8FileData = File.ReadAllBytes(objChildItem.strFullPath);
 
                     // The buffer is pinned so native f_write can read it through the raw pointer.
                     // The pin is freed on every exit path.
-                    GCHandle FileBufferPin = GCHandle.Alloc(s32Throwaway, GCHandleType.Pinned);
-                    IntPtr c = FileBufferPin.AddrOfPinnedObject();
+                    GCHandle FileBufferPin = GCHandle.Alloc(tu8FileData, GCHandleType.Pinned);
+                    IntPtr ptrFileData = FileBufferPin.AddrOfPinnedObject();
 
                     Console.WriteLine("[write] " + FstrCurrentPath + objChildItem.strName);
 
@@ -415,7 +414,7 @@ namespace TALRIRIX.Tools
                         return -1;
                     }
 
-                    s32ErrorCode = libfatfs.f_write(ptrFileDesc, c, (UInt32)s32Throwaway.Length, ref u32BytesWritten);
+                    s32ErrorCode = libfatfs.f_write(ptrFileDesc, ptrFileData, (UInt32)tu8FileData.Length, ref u32BytesWritten);
                     if (s32ErrorCode != 0)
                     {
                         Console.WriteLine("Write error :" + s32ErrorCode.ToString());
@@ -437,7 +436,7 @@ namespace TALRIRIX.Tools
                 {
                     // The directory is created before recursing, so its children have a parent
                     // inside the image.
-                    tmpw32Array[0] = libfatfs.f_mkdir(FstrCurrentPath + objChildItem.strName);
+                    libfatfs.f_mkdir(FstrCurrentPath + objChildItem.strName);
                     Console.WriteLine("[mkdir] " + FstrCurrentPath + objChildItem.strName);
 
                     s32ErrorCode = s32BrowseModel(objChildItem, FstrCurrentPath + objChildItem.strName + "\\");
