@@ -452,7 +452,7 @@ namespace TALRIRIX.Tools
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, UnmanagedCode = true)]
-        static int s32CreateImg(clFileSystemItem FobjModel, string FstrImgName, UInt32 Fu32ImgSize, UInt32 Fu32SectorSize)
+        static int s32CreateImg(clFileSystemItem FobjModel, string FstrImgName, UInt32 Fu32ImgSize, UInt32 Fu32ClusterSize)
         {
             // The whole image lives in this managed buffer, and libfatfs writes into it through
             // the pointer given to f_setrambuffer. All three buffers must stay pinned until the
@@ -492,7 +492,7 @@ namespace TALRIRIX.Tools
 
             // The third argument is the cluster size in bytes, that is 512 times the sectors per
             // cluster.
-            s32ErrorCode = libfatfs.f_mkfs(0, 1, Fu32SectorSize);
+            s32ErrorCode = libfatfs.f_mkfs(0, 1, Fu32ClusterSize);
             if (s32ErrorCode != 0)
             {
                 ImgBufferPin.Free();
@@ -524,7 +524,7 @@ namespace TALRIRIX.Tools
         {
             int s32Tmp = 0;
             UInt32 u32ImgSize = 0;
-            UInt16 u16SectorSize = 0;
+            UInt16 u16SectorsPerCluster = 0;
             UInt64 u64TargetAdress = 0;
 
             vTALRIRIXHeader();
@@ -561,7 +561,7 @@ namespace TALRIRIX.Tools
                 s32Tmp = s32ConvertNumber(args[3]);
                 if (s32Tmp >= 0)
                 {
-                    u16SectorSize = (UInt16)s32Tmp;
+                    u16SectorsPerCluster = (UInt16)s32Tmp;
                 }
                 else
                 {
@@ -569,19 +569,19 @@ namespace TALRIRIX.Tools
                     Environment.Exit(1);
                 }
 
-                if (u16SectorSize == 0)
+                if (u16SectorsPerCluster == 0)
                 {
                     Console.WriteLine("Sector nb must be superior to 0");
                     Environment.Exit(1);
                 }
 
-                if (u16SectorSize > 128)
+                if (u16SectorsPerCluster > 128)
                 {
                     Console.WriteLine("Sector nb must be less or equal to 128");
                     Environment.Exit(1);
                 }
 
-                if (IsPowerOfTwo(u16SectorSize) == false)
+                if (IsPowerOfTwo(u16SectorsPerCluster) == false)
                 {
                     Console.WriteLine("Sector nb must be a power of 2 : 1,2,4,16,32,64,128");
                     Environment.Exit(1);
@@ -589,7 +589,7 @@ namespace TALRIRIX.Tools
 
                 // The image must hold a whole number of clusters. For example, 4 sectors gives
                 // 2048-byte clusters, and 20971520 / 2048 = 10240 passes.
-                if (u32ImgSize % (512 * u16SectorSize) != 0)
+                if (u32ImgSize % (512 * u16SectorsPerCluster) != 0)
                 {
                     Console.WriteLine("Image size must be a multiple of cluster size (* 512 * sector nb)");
                     Environment.Exit(1);
@@ -624,13 +624,13 @@ namespace TALRIRIX.Tools
                 }
 
                 u32ImgSize = 0;
-                u16SectorSize = 4; // Default sector size = 4 sectors (2 KiB)
+                u16SectorsPerCluster = 4; // Default cluster size = 4 sectors (2 KiB)
             }
             else if (args.Length == 2)
             {
                 u64TargetAdress = 0;
                 u32ImgSize = 0; // Auto calculate
-                u16SectorSize = 4; // Default sector size = 4 sectors (2 KiB)
+                u16SectorsPerCluster = 4; // Default cluster size = 4 sectors (2 KiB)
             }
 
             clFileSystemItem objRootFs = new clFileSystemItem();
@@ -642,12 +642,12 @@ namespace TALRIRIX.Tools
             try
             {
                 
-                vBrowseDir(objRootFs, args[1], (UInt32)(512*u16SectorSize));
+                vBrowseDir(objRootFs, args[1], (UInt32)(512*u16SectorsPerCluster));
                 if (u32ImgSize == 0)
                 {
                     u32ImgSize = 0;
                     u32ImgSize += 17408; //pour les informations de volume.
-                    u32ImgSize += clFileSystemItem.u32ChildTotalSize + clFileSystemItem.u32ChildTotalSize / (UInt32)(32 * u16SectorSize);
+                    u32ImgSize += clFileSystemItem.u32ChildTotalSize + clFileSystemItem.u32ChildTotalSize / (UInt32)(32 * u16SectorsPerCluster);
                     // The automatic size is the volume information, the rounded total of files and
                     // directories, and room for two FATs of 4 bytes per cluster counted twice, so
                     // that it also covers the FAT32 reserved sectors and root cluster. The floor is
@@ -658,7 +658,7 @@ namespace TALRIRIX.Tools
                     }
                 }
 
-                if (s32CreateImg(objRootFs, args[0], u32ImgSize, (UInt32)(512 * u16SectorSize)) == 0)
+                if (s32CreateImg(objRootFs, args[0], u32ImgSize, (UInt32)(512 * u16SectorsPerCluster)) == 0)
                 {
 
                     Console.WriteLine("Creation image done !");
