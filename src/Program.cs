@@ -61,14 +61,13 @@ namespace TALRIRIX.Tools
         static int s32WriteLineS19(SRECType FenumSrecType, ulong Fu32Addr, byte[] Ftu8Data, out string FstrRet)
         {
             StringBuilder strRecordLine = new StringBuilder();
-            string strRet = "";
 
             byte u8ByteCount = 0;
             byte u8Checksum = 0;
             byte u8Cpt = 0;
             UInt64 u64Checksum = 0;
 
-            FstrRet = strRet;
+            FstrRet = "";
             strRecordLine.Append('S');
             switch (FenumSrecType)
             {
@@ -109,7 +108,7 @@ namespace TALRIRIX.Tools
 
             // The checksum is the ones' complement of the low byte of the sum of the count,
             // address and data bytes. For example, a sum of 0x1A3 gives ~0xA3 = 0x5C.
-            u8Checksum = (byte)~((byte)(u64Checksum & 0xFF));
+            u8Checksum = (byte)~(u64Checksum & 0xFF);
             strRecordLine.Append(u8Checksum.ToString("X2"));
 
             FstrRet = strRecordLine.ToString();
@@ -125,7 +124,7 @@ namespace TALRIRIX.Tools
         /// </summary>
         static int s32CreateS19(string FstrDstFile, ulong u32AddressStart, byte[] Ftu8Buffer)
         {
-            ulong u32uCpt = 0;
+            ulong u64Cpt = 0;
             string strRet = "";
             byte[] tu8Tmp;
 
@@ -166,9 +165,9 @@ namespace TALRIRIX.Tools
                             // Starts at all ones and ANDs in each byte of the window. It stays
                             // 0xFF only if every byte in the window is 0xFF.
                             u8checkbyte = 0xFF;
-                            for (u64ByteToWrite = 0; u64ByteToWrite < u32BytePerLine && u32uCpt + u64ByteToWrite < (ulong)Ftu8Buffer.Length; u64ByteToWrite++)
+                            for (u64ByteToWrite = 0; u64ByteToWrite < u32BytePerLine && u64Cpt + u64ByteToWrite < (ulong)Ftu8Buffer.Length; u64ByteToWrite++)
                             {
-                                u8checkbyte &= Ftu8Buffer[u32uCpt + u64ByteToWrite];
+                                u8checkbyte &= Ftu8Buffer[u64Cpt + u64ByteToWrite];
                             }
 
                             if (u8checkbyte != 0xFF)
@@ -180,7 +179,7 @@ namespace TALRIRIX.Tools
                                 // A window made entirely of 0xFF bytes gets no record, so those
                                 // target addresses are never written. Step 2 then skips any
                                 // further 0xFF bytes one at a time.
-                                u32uCpt += u64ByteToWrite;
+                                u64Cpt += u64ByteToWrite;
                                 u8Step = 2;
                             }
                             break;
@@ -190,18 +189,18 @@ namespace TALRIRIX.Tools
                             tu8Tmp = new byte[u64ByteToWrite];
                             for (u8Cpt = 0; u8Cpt < u64ByteToWrite; u8Cpt++)
                             {
-                                tu8Tmp[u8Cpt] = Ftu8Buffer[u32uCpt + u8Cpt];
+                                tu8Tmp[u8Cpt] = Ftu8Buffer[u64Cpt + u8Cpt];
                             }
 
                             // Each record's address is the start address plus the buffer offset,
                             // so data after a skipped gap still lands at the right place.
-                            if (s32WriteLineS19(SRECType.Data, (u32AddressStart + u32uCpt), tu8Tmp, out strRet) != 0)
+                            if (s32WriteLineS19(SRECType.Data, (u32AddressStart + u64Cpt), tu8Tmp, out strRet) != 0)
                             {
                                 return -1;
                             }
                             lstData.Add(strRet);
 
-                            u32uCpt += u64ByteToWrite;
+                            u64Cpt += u64ByteToWrite;
 
                             // A short window means the end of the buffer was reached, so this
                             // record is the last.
@@ -222,11 +221,11 @@ namespace TALRIRIX.Tools
                             // Scanning stops at the first byte that is not 0xFF, and the next
                             // window starts exactly there. Records after a gap therefore need not
                             // be aligned to 32 bytes.
-                            while ((u32uCpt < (ulong)Ftu8Buffer.Length) && (!blRun))
+                            while ((u64Cpt < (ulong)Ftu8Buffer.Length) && (!blRun))
                             {
-                                if (Ftu8Buffer[u32uCpt] == 0xFF)
+                                if (Ftu8Buffer[u64Cpt] == 0xFF)
                                 {
-                                    u32uCpt += 1;
+                                    u64Cpt += 1;
                                 }
                                 else
                                 {
@@ -645,7 +644,6 @@ namespace TALRIRIX.Tools
                 vBrowseDir(objRootFs, args[1], (UInt32)(512*u16SectorsPerCluster));
                 if (u32ImgSize == 0)
                 {
-                    u32ImgSize = 0;
                     u32ImgSize += 17408; //pour les informations de volume.
                     u32ImgSize += clFileSystemItem.u32ChildTotalSize + clFileSystemItem.u32ChildTotalSize / (UInt32)(32 * u16SectorsPerCluster);
                     // The automatic size is the volume information, the rounded total of files and
@@ -664,27 +662,27 @@ namespace TALRIRIX.Tools
                     Console.WriteLine("Creation image done !");
                     Console.WriteLine("Creation compressed image in progress");
 
-                    byte[] rawData;
-                    byte[] s32SizeBytes;
+                    byte[] tu8Compressed;
+                    byte[] tu8SizeBytes;
                     byte[] tTotal;
 
-                    rawData = SevenZipHelper.Compress(tu8ImgBuffer);
+                    tu8Compressed = SevenZipHelper.Compress(tu8ImgBuffer);
                     // The compressed file is named from the image name without its folder or
                     // extension, and it is written to the current directory.
-                    System.IO.File.WriteAllBytes(Path.GetFileNameWithoutExtension(args[0]) + ".lzbin",rawData);
+                    File.WriteAllBytes(Path.GetFileNameWithoutExtension(args[0]) + ".lzbin",tu8Compressed);
 
                     Console.WriteLine("Creation compressed Image done !");
 
                     // The compressed length is prefixed as 4 bytes, big-endian. For example,
                     // 0x00012345 becomes 00 01 23 45, so the loader reads the length before the
                     // data.
-                    s32SizeBytes = new byte[4];
-                    s32SizeBytes[0] = (byte)((rawData.Length >> 24) & 0xFF);
-                    s32SizeBytes[1] = (byte)((rawData.Length >> 16) & 0xFF);
-                    s32SizeBytes[2] = (byte)((rawData.Length >> 8) & 0xFF);
-                    s32SizeBytes[3] = (byte)(rawData.Length & 0xFF);
+                    tu8SizeBytes = new byte[4];
+                    tu8SizeBytes[0] = (byte)((tu8Compressed.Length >> 24) & 0xFF);
+                    tu8SizeBytes[1] = (byte)((tu8Compressed.Length >> 16) & 0xFF);
+                    tu8SizeBytes[2] = (byte)((tu8Compressed.Length >> 8) & 0xFF);
+                    tu8SizeBytes[3] = (byte)(tu8Compressed.Length & 0xFF);
 
-                    tTotal = Combine(s32SizeBytes, rawData);
+                    tTotal = Combine(tu8SizeBytes, tu8Compressed);
 
                     Console.WriteLine("Creation MHX file in progress");
 
